@@ -1,0 +1,7 @@
+namespace ZENVANIX.DataStorage_PCL
+{
+    public interface IExporter
+    {
+        void Export();
+    }
+}

@@ -1,0 +1,174 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DataStorage.Schema;
+using SQLite.Net;
+
+namespace ZENVANIX.DataStorage_PCL
+{
+    public class VersionTableOps
+    {
+        private readonly SQLiteConnection _db;
+        private ISizeEnforce _sizeEnforcer;
+
+        public VersionTableOps(SQLiteConnection dbin, ISizeEnforce enforcer = null)
+        {
+            if (dbin == null)
+                throw new ArgumentNullException(nameof(dbin));
+            _db = dbin;
+            _sizeEnforcer = enforcer;
+        }
+
+        /// <summary>
+        /// Drops the entire table.
+        /// </summary>
+        public void Drop()
+        {
+            if (_db != null)
+            {
+                lock (_db)
+                {
+                    _db.DropTable<VersionTable>();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Reads the entire table.  Beware of memory constraints.
+        /// </summary>
+        public List<VersionTable> Read()
+        {
+            if (_db == null) return null;
+
+            TableQuery<VersionTable> query = null;
+            lock (_db)
+            {
+                query = _db.Table<VersionTable>().Select(f => f);
+            }
+            return query.ToList();
+        }
+
+        /// <summary>
+        /// Writes the contents of infoin to the database
+        /// </summary>
+        public void Write(VersionTable infoin)
+        {
+            if (infoin == null)
+                throw new ArgumentNullException("SQL Write infoin");
+            _sizeEnforcer?.EnforceSize();
+            if (_db != null)
+            {
+                lock (_db)
+                {
+                    _db.Insert(infoin, typeof(VersionTable));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Removes the given row from the table.
+        /// </summary>
+        public void Delete(VersionTable infoin)
+        {
+            if (infoin == null)
+                throw new ArgumentNullException("SQL Delete infoin");
+            if (_db != null)
+            {
+                lock (_db)
+                {
+                    _db.Delete(infoin);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Update the row in the database with the same guid.
+        /// </summary>
+        /// <param name="infoin"></param>
+        public void Update(VersionTable infoin)
+        {
+            if (infoin == null)
+                throw new ArgumentException("SQL Update infoin");
+            _sizeEnforcer?.EnforceSize();
+            if (_db != null)
+            {
+                lock (_db)
+                {
+                    _db.Update(infoin);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Reads a limited number of rows from database table.
+        /// </summary>
+        /// <param name="limitin">Maximum number of rows to retrieve.</param>
+        /// <returns></returns>
+        public List<VersionTable> Read(int limitin)
+        {
+            if (_db == null) return null;
+
+            TableQuery<VersionTable> query = null;
+            lock (_db)
+            {
+                query = _db.Table<VersionTable>().Select(f => f).Take(limitin);
+            }
+            return query.ToList();
+        }
+
+        /// <summary>
+        /// Search the table for elements for which the predicate function is true.
+        /// </summary>
+        /// <param name="expin"></param>
+        /// <returns></returns>
+        public List<VersionTable> Search(System.Linq.Expressions.Expression<Func<VersionTable, bool>> expin)
+        {
+            if (expin == null)
+                throw new ArgumentNullException(nameof(expin));
+            if (_db == null) return null;
+
+            TableQuery<VersionTable> table = null;
+            lock (_db)
+            {
+                table = _db.Table<VersionTable>().Where(expin);
+            }
+            return table != null?table.ToList():null;
+        }
+
+        public int GetCount(string sqlExpression)
+        {
+            int retVal = 0;
+            lock (_db)
+            {
+                retVal = _db.ExecuteScalar<int>(sqlExpression);
+            }
+            return retVal;
+        }
+
+        /// <summary>
+        /// Search using a SQL expression. Expression must return records from
+        /// the version table.
+        /// </summary>
+        /// <param name="sqlExpression">SQL expression, optionally with
+        /// parameter placeholders</param>
+        /// <param name="args">Arguments that are bound to the parameters
+        /// of the SQL expression</param>
+        /// <returns>List of matching version records</returns>
+        public List<VersionTable> Search(string sqlExpression, params object[] args)
+        {
+            if (sqlExpression == null)
+                throw new ArgumentNullException(nameof(sqlExpression));
+            if (args == null)
+                throw new ArgumentNullException(nameof(args));
+            if (_db == null) return null;
+
+            IEnumerable<VersionTable> table = null;
+            lock (_db)
+            {
+                table = _db.Query<VersionTable>(sqlExpression, args);
+            }
+            return table != null ? table.ToList() : null;
+
+        }
+    }
+}
