@@ -39,8 +39,7 @@ namespace ZENVANIX.DataStorage_PCL
                 if (_db == null)
                     return null;
 
-                object[] x = null;
-                IEnumerable<MeasurementTableRow> table = _db.Query<MeasurementTableRow>("SELECT * FROM Measurement WHERE MeasurementType='Sample' GROUP BY ExperimentId ORDER BY DateTime DESC", x);
+                IEnumerable<MeasurementTableRow> table = _db.Query<MeasurementTableRow>("SELECT * FROM Measurement WHERE MeasurementType='Sample' GROUP BY ExperimentId ORDER BY DateTime DESC");
                 foreach (MeasurementTableRow infoin in table)
                 {
                     ExperimentDetails detail = new ExperimentDetails()

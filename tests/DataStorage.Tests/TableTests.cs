@@ -92,6 +92,28 @@ namespace DataStorage.Tests
         }
 
         [Fact]
+        public void ReadListsEachExperimentOfTheShardWithItsDetails()
+        {
+            var measurements = Storage.MeasurementInfoOperations[0];
+            var first = Measurement(Guid.NewGuid(), 100);
+            var second = Measurement(first.ExperimentId, 200);
+            measurements.Write(first);
+            measurements.Write(second);
+            measurements.Write(Measurement(Guid.NewGuid(), 300));
+            foreach (var (measurement, tag) in new[] { (first, "red"), (second, "blue"), (second, "red"), (second, " ") })
+                Storage.TagInfoOperations[0].Write(new TagsTableRow { Id = Guid.NewGuid(), MeasurementId = measurement.Id, Tags = tag });
+
+            var experiments = Storage.GroupTableOperations[0].Read();
+
+            Assert.Equal(2, experiments.Count);
+            var experiment = experiments[1];
+            Assert.Equal((first.ExperimentId, "Alpha", "Nucleic", "dsDNA", 2), (experiment.ExperimentId, experiment.ExperimentName,
+                experiment.ApplicationMajorType, experiment.ApplicationType, experiment.MeasurementCount));
+            Assert.Equal((100, 200), (experiment.FirstMeasurementTime.Ticks, experiment.LastMeasurementTime.Ticks));
+            Assert.Equal(new[] { "blue", "red" }, experiment.Tags.OrderBy(tag => tag));
+        }
+
+        [Fact]
         public void ExperimentsAreListedWithLimitAndSearchedWithMissingDetailsFilled()
         {
             var groups = Storage.GroupTableOperations[0];
