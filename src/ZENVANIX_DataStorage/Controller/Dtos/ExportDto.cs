@@ -4,7 +4,7 @@ namespace DataStorage.Controller.Dtos
 {
     public class ExportDto
     {
-        public Dictionary<string, object> RequestParamaters { get; set; } = new Dictionary<string, object>();
-        public Dictionary<string, List<string>> ResultForEachExportType { get; set; } = new Dictionary<string, List<string>>();
+        public Dictionary<string, object> RequestParamaters { get; } = new Dictionary<string, object>();
+        public Dictionary<string, List<string>> ResultForEachExportType { get; } = new Dictionary<string, List<string>>();
     }
 }
