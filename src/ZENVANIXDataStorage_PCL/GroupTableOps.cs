@@ -270,7 +270,7 @@ namespace ZENVANIX.DataStorage_PCL
                     sql = "SELECT * FROM GroupData WHERE _id=?";
                     IEnumerable<GroupDataTableRow> methoddata = _db.Query<GroupDataTableRow>(sql, infoin.GroupDataId.ToString());
 
-                    if (methoddata != null)
+                    if (methoddata != null && methoddata.Any())
                     {
                         GroupDataTableRow foreachrow = methoddata.First();
 
@@ -308,7 +308,7 @@ namespace ZENVANIX.DataStorage_PCL
                     sql = "SELECT * FROM GroupData WHERE _id=?";
                     IEnumerable<GroupDataTableRow> methoddata = _db.Query<GroupDataTableRow>(sql, infoin.GroupDataId.ToString());
 
-                    if (methoddata != null)
+                    if (methoddata != null && methoddata.Any())
                     {
                         GroupDataTableRow foreachrow = methoddata.First();
 
@@ -344,7 +344,7 @@ namespace ZENVANIX.DataStorage_PCL
 
                     sql = "SELECT * FROM GroupData WHERE _id=?";
                     IEnumerable<GroupDataTableRow> methoddata = _db.Query<GroupDataTableRow>(sql, infoin.GroupDataId.ToString());
-                    if (methoddata != null)
+                    if (methoddata != null && methoddata.Any())
                     {
                         GroupDataTableRow foreachrow = methoddata.First();
                         detail.SerializedParametersInfo = foreachrow.BlobData;

@@ -175,14 +175,19 @@ namespace DataStorage.Tests
                 Storage.GroupDataTableOperations[0].Write(data);
                 Storage.GroupTableOperations2[0].Write(new GroupsTableRow
                     { GroupId = Guid.NewGuid(), GroupDataId = data.Id, GroupKey = key, ItemSpecificData = "details of " + key });
+                // A method whose GroupData row is missing is listed without it.
+                Storage.GroupTableOperations2[0].Write(new GroupsTableRow { GroupId = Guid.NewGuid(), GroupDataId = Guid.NewGuid(), GroupKey = key + "_NODATA" });
             }
             var groups = Storage.GroupTableOperations[0];
 
-            var custom = Assert.Single(groups.GetCustomMethods());
+            var custom = groups.GetCustomMethods().OrderBy(method => method.MethodType).ToList();
             Assert.Equal(("CUSTOMMETHOD_A", "details of CUSTOMMETHOD_A", "blob of CUSTOMMETHOD_A"),
-                (custom.MethodType, custom.MethodDetails, custom.SerializedParametersInfo));
-            Assert.Equal("blob of CHEMOMETRICMETHOD_B", Assert.Single(groups.GetChemometricMethods()).SerializedParametersInfo);
-            Assert.Equal("blob of KINETICS_C", Assert.Single(groups.GetKineticsMethods()).SerializedParametersInfo);
+                (custom[0].MethodType, custom[0].MethodDetails, custom[0].SerializedParametersInfo));
+            Assert.Equal(("CUSTOMMETHOD_A_NODATA", null), (custom[1].MethodType, custom[1].SerializedParametersInfo));
+            Assert.Equal(new[] { "blob of CHEMOMETRICMETHOD_B", null },
+                groups.GetChemometricMethods().OrderBy(method => method.MethodType).Select(method => method.SerializedParametersInfo));
+            Assert.Equal(new[] { "blob of KINETICS_C", null },
+                groups.GetKineticsMethods().OrderBy(method => method.MethodType).Select(method => method.SerializedParametersInfo));
         }
 
         [Fact]
