@@ -36,6 +36,8 @@ namespace Applied.DataStorage
 			db.BeginTransaction();
 			foreach (var cmd in _sql)
 			{
+				if (string.IsNullOrWhiteSpace(cmd) || cmd.TrimStart().StartsWith("--"))
+					continue;
 				var run = db.CreateCommand(cmd);
 				run.ExecuteNonQuery();
 			}
