@@ -284,14 +284,14 @@ namespace ZENVANIX.DataStorage_PCL
                     }
                 }
             }
-            else //Import untied groups
+            //Import untied groups: every group when there are no experiments
             {
                 try
                 {
                     DataStorage.DbRepository[0].Db.BeginTransaction();
 
                     // 2.2 Group data
-                    var groupIds = SaveGroupsAsSqlScriptAndReturnGroupIds_2(0);
+                    var groupIds = toBeImportedExperimentIds?.Count > 0 ? SaveGroupsAsSqlScriptAndReturnGroupIds_3(0) : SaveGroupsAsSqlScriptAndReturnGroupIds_2(0);
 
                     // 2.3 Group data (with images)
                     if (groupIds != null && groupIds.Count() > 0)
