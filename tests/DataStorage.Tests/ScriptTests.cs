@@ -40,7 +40,7 @@ namespace DataStorage.Tests
         [Fact]
         public void RunScriptRunsEveryLineOnShardZeroOrKeepsNothingWhenALineFails()
         {
-            Assert.True(Storage.RunScript(ExperimentScript(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid())));
+            Assert.True(Storage.RunScript("-- one measurement with its tag, group and group data\n  \n" + ExperimentScript(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid())));
             Assert.Equal(4, Storage.VersionTableOperations[0].GetCount(
                 "SELECT (SELECT COUNT(*) FROM Measurement) + (SELECT COUNT(*) FROM Tags) + (SELECT COUNT(*) FROM Groups) + (SELECT COUNT(*) FROM GroupData)"));
 
@@ -51,14 +51,17 @@ namespace DataStorage.Tests
         [Fact]
         public void ImportPutsEachExperimentIntoItsShard()
         {
-            Guid first = ExperimentIn(0), second = ExperimentIn(1), firstData = Guid.NewGuid(), secondData = Guid.NewGuid();
+            Guid first = ExperimentIn(0), second = ExperimentIn(1), firstData = Guid.NewGuid(), secondData = Guid.NewGuid(), dyeData = Guid.NewGuid();
             Storage.CreateImportingTempDatabase(Platform, Path.Combine(Folder, "import.db"), null);
 
-            Assert.True(Storage.RunScript(ExperimentScript(first, Guid.NewGuid(), firstData) + ExperimentScript(second, Guid.NewGuid(), secondData)));
+            Assert.True(Storage.RunScript(ExperimentScript(first, Guid.NewGuid(), firstData) + ExperimentScript(second, Guid.NewGuid(), secondData) +
+                UntiedGroupScript("DYE_1", dyeData)));
 
             AssertExperimentIn(0, first, firstData);
             AssertExperimentIn(1, second, secondData);
             Assert.Empty(Storage.MeasurementInfoOperations[1].Search(row => row.ExperimentId == first));
+            Assert.Single(Storage.GroupTableOperations2[0].Search(row => row.GroupKey == "DYE_1"));
+            Assert.Single(Storage.GroupDataTableOperations[0].Search(row => row.Id == dyeData));
         }
 
         [Fact]
