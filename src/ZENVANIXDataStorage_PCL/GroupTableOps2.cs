@@ -44,9 +44,8 @@ namespace ZENVANIX.DataStorage_PCL
             lock (_db)
             {
                 table = _db.Table<GroupsTableRow>().Select(f => f);
+                return table.ToList();
             }
-
-            return table.ToList();
         }
 
         public void Write(GroupsTableRow infoin)
@@ -104,9 +103,8 @@ namespace ZENVANIX.DataStorage_PCL
             lock (_db)
             {
                 table = _db.Table<GroupsTableRow>().Select(f => f).Take(limitin);
+                return table.ToList();
             }
-
-            return table.ToList();
         }
 
         public int GetCount(string sqlExpression)
@@ -135,9 +133,8 @@ namespace ZENVANIX.DataStorage_PCL
             lock (_db)
             {
                 table = _db.Table<GroupsTableRow>().Where(expin);
+                return ((table != null) ? table.ToList() : null);
             }
-
-            return ((table != null) ? table.ToList() : null);
         }
 
         public List<GroupsTableRow> Search(string sqlExpression, params object[] args)

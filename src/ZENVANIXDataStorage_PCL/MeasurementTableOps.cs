@@ -40,9 +40,8 @@ namespace ZENVANIX.DataStorage_PCL
             lock (_db)
             {
                 table = _db.Table<MeasurementTableRow>().OrderByDescending(f => f.DateTime);
+                return table.ToList();
             }
-
-            return table.ToList();
         }
 
         public void Write(MeasurementTableRow infoin)
@@ -100,9 +99,8 @@ namespace ZENVANIX.DataStorage_PCL
             lock (_db)
             {
                 table = _db.Table<MeasurementTableRow>().OrderByDescending(f => f.DateTime).Take(limitin);
+                return table.ToList();
             }
-
-            return table.ToList();
         }
 
         public int GetCount(string sqlExpression)
@@ -130,9 +128,8 @@ namespace ZENVANIX.DataStorage_PCL
             TableQuery<MeasurementTableRow> table = null;
             lock (_db) {
                 table = _db.Table<MeasurementTableRow>().Where(expin);
+                return (table != null) ? table.ToList() : null;
             }
-
-            return (table != null) ? table.ToList() : null;
         }
 
         public void UpdateExperimentName(string ExperimentId, string NewExperimentName)

@@ -39,8 +39,8 @@ namespace ZENVANIX.DataStorage_PCL
             lock (_db)
             {
                 q = _db.Table<ExperimentSetupTableRow>().Select(f => f);
+                return q.ToList();
             }
-            return q.ToList();
         }
 
         public void CreateNew()
@@ -104,8 +104,8 @@ namespace ZENVANIX.DataStorage_PCL
             lock (_db)
             {
                 q = _db.Table<ExperimentSetupTableRow>().Select(f => f).Take(limitin);
+                return q.ToList();
             }
-            return q.ToList();
         }
 
         public int GetCount(string sqlExpression)
@@ -132,9 +132,8 @@ namespace ZENVANIX.DataStorage_PCL
             lock (_db)
             {
                 q = _db.Table<ExperimentSetupTableRow>().Where(expin);
+                return q == null ? null : q.ToList();
             }
-
-            return q == null ? null : q.ToList();
         }
 
         public List<ExperimentSetupTableRow> Search(string sqlExpression, params object[] args)

@@ -42,8 +42,8 @@ namespace ZENVANIX.DataStorage_PCL
             lock (_db)
             {
                 q = _db.Table<GroupDataTableRow>().Select(f => f);
+                return q.ToList();
             }
-            return q.ToList();
         }
 
         public void Write(GroupDataTableRow infoin)
@@ -99,8 +99,8 @@ namespace ZENVANIX.DataStorage_PCL
             lock (_db)
             {
                 q = _db.Table<GroupDataTableRow>().Select(f => f).Take(limitin);
+                return q.ToList();
             }
-            return q.ToList();
         }
 
         public int GetCount(string sqlExpression)
@@ -127,9 +127,8 @@ namespace ZENVANIX.DataStorage_PCL
             lock (_db)
             {
                 q = _db.Table<GroupDataTableRow>().Where(expin);
+                return q == null ? null : q.ToList();
             }
-
-            return q == null ? null : q.ToList();
         }
 
         public List<GroupDataTableRow> Search(string sqlExpression, params object[] args)

@@ -44,8 +44,8 @@ namespace ZENVANIX.DataStorage_PCL
             lock (_db)
             {
                 query = _db.Table<TagsTableRow>().Select(f => f);
+                return query.ToList();
             }
-            return query.ToList();
         }
 
         /// <summary>
@@ -112,8 +112,8 @@ namespace ZENVANIX.DataStorage_PCL
             lock (_db)
             {
                 query = _db.Table<TagsTableRow>().Select(f => f).Take(limitin);
+                return query.ToList();
             }
-            return query.ToList();
         }
 
         /// <summary>
@@ -131,8 +131,8 @@ namespace ZENVANIX.DataStorage_PCL
             lock (_db)
             {
                 table = _db.Table<TagsTableRow>().Where(expin);
+                return table != null?table.ToList():null;
             }
-            return table != null?table.ToList():null;
         }
 
         public int GetCount(string sqlExpression)
