@@ -291,7 +291,7 @@ namespace ZENVANIX.DataStorage_PCL
                     DataStorage.DbRepository[0].Db.BeginTransaction();
 
                     // 2.2 Group data
-                    var groupIds = toBeImportedExperimentIds?.Count > 0 ? SaveGroupsAsSqlScriptAndReturnGroupIds_3(0) : SaveGroupsAsSqlScriptAndReturnGroupIds_2(0);
+                    var groupIds = toBeImportedExperimentIds?.Count > 0 ? SaveUntiedGroupsAsSqlScriptAndReturnGroupIds(0) : SaveAllGroupsAsSqlScriptAndReturnGroupIds(0);
 
                     // 2.3 Group data (with images)
                     if (groupIds != null && groupIds.Count() > 0)
@@ -377,7 +377,7 @@ namespace ZENVANIX.DataStorage_PCL
                 DataStorage.DbRepository[0].Db.BeginTransaction();
 
                 // 2.2 Group data - Untied Group
-                var groupIds = SaveGroupsAsSqlScriptAndReturnGroupIds_3(0);
+                var groupIds = SaveUntiedGroupsAsSqlScriptAndReturnGroupIds(0);
 
                 // 2.3 Group data (with images)
                 if (groupIds != null && groupIds.Count() > 0)
@@ -438,9 +438,9 @@ namespace ZENVANIX.DataStorage_PCL
             return queue.ToList();
         }
 
-        private void SaveTagsAsSqlScript(IEnumerable<Guid> maeasurementIds, int ShardId)
+        private void SaveTagsAsSqlScript(IEnumerable<Guid> measurementIds, int ShardId)
         {
-            foreach (var measurementId in maeasurementIds)
+            foreach (var measurementId in measurementIds)
             {
                 var enumerableOfRows = TagInfoOperations.Search("SELECT * FROM Tags WHERE MeasurementId=?", measurementId.ToString());
 
@@ -451,10 +451,10 @@ namespace ZENVANIX.DataStorage_PCL
             }
         }
 
-        private IEnumerable<Guid> SaveGroupsAsSqlScriptAndReturnGroupIds(IEnumerable<Guid> maeasurementIds, int ShardId)
+        private IEnumerable<Guid> SaveGroupsAsSqlScriptAndReturnGroupIds(IEnumerable<Guid> measurementIds, int ShardId)
         {
             var queue = new Queue<Guid>();
-            foreach (var measurementId in maeasurementIds)
+            foreach (var measurementId in measurementIds)
             {
                 var enumerableOfRows = GroupTableOperations2.Search("SELECT * FROM Groups WHERE MeasurementId=?", measurementId.ToString());
 
@@ -466,7 +466,7 @@ namespace ZENVANIX.DataStorage_PCL
             }
             return queue;
         }
-        private IEnumerable<Guid> SaveGroupsAsSqlScriptAndReturnGroupIds_2(int ShardId)
+        private IEnumerable<Guid> SaveAllGroupsAsSqlScriptAndReturnGroupIds(int ShardId)
         {
             var queue = new Queue<Guid>();
 
@@ -481,7 +481,7 @@ namespace ZENVANIX.DataStorage_PCL
 
         }
 
-        private IEnumerable<Guid> SaveGroupsAsSqlScriptAndReturnGroupIds_3(int ShardId)
+        private IEnumerable<Guid> SaveUntiedGroupsAsSqlScriptAndReturnGroupIds(int ShardId)
         {
             var queue = new Queue<Guid>();
 
