@@ -82,15 +82,14 @@ namespace ZENVANIX.DataStorage_PCL
             return new List<Guid>(ids);
         }
 
-        private void SaveTagsAsSqlScript(IEnumerable<Guid> maeasurementIds)
+        private void SaveTagsAsSqlScript(IEnumerable<Guid> measurementIds)
         {
-            foreach (var measurementId in maeasurementIds)
+            foreach (var measurementId in measurementIds)
             {
-                var id = measurementId;
                 var tagRows = new List<TagsTableRow>();
                 for (var f = 0; f < DataStorage.ShardArraySize; f++)
                 {
-                    var rows = DataStorage.TagInfoOperations[f].Search("SELECT * FROM Tags WHERE MeasurementId=?", id.ToString());
+                    var rows = DataStorage.TagInfoOperations[f].Search("SELECT * FROM Tags WHERE MeasurementId=?", measurementId.ToString());
                     tagRows.AddRange(rows);
                 }
 
@@ -101,16 +100,15 @@ namespace ZENVANIX.DataStorage_PCL
             }
         }
 
-        private IEnumerable<Guid> SaveGroupsAsSqlScriptAndReturnGroupIds(IEnumerable<Guid> maeasurementIds)
+        private IEnumerable<Guid> SaveGroupsAsSqlScriptAndReturnGroupIds(IEnumerable<Guid> measurementIds)
         {
             var ids = new Queue<Guid>();
-            foreach (var measurementId in maeasurementIds)
+            foreach (var measurementId in measurementIds)
             {
-                var id = measurementId;
                 var groupRows = new List<GroupsTableRow>();
                 for (var f = 0; f < DataStorage.ShardArraySize; f++)
                 {
-                    var rows = DataStorage.GroupTableOperations2[f].Search("SELECT * FROM Groups WHERE MeasurementId=?", id.ToString());
+                    var rows = DataStorage.GroupTableOperations2[f].Search("SELECT * FROM Groups WHERE MeasurementId=?", measurementId.ToString());
                     groupRows.AddRange(rows);
                 }
 
@@ -126,13 +124,12 @@ namespace ZENVANIX.DataStorage_PCL
 
         private void SaveGroupDataAsSqlScript(IEnumerable<Guid> groupsIds)
         {
-            foreach (var measurementId in groupsIds)
+            foreach (var groupId in groupsIds)
             {
-                var id = measurementId;
                 var groupDataRows = new List<GroupDataTableRow>();
                 for (var f = 0; f < DataStorage.ShardArraySize; f++)
                 {
-                    var rows = DataStorage.GroupDataTableOperations[f].Search("SELECT * FROM GroupData WHERE _id=?", id.ToString());
+                    var rows = DataStorage.GroupDataTableOperations[f].Search("SELECT * FROM GroupData WHERE _id=?", groupId.ToString());
                     groupDataRows.AddRange(rows);
                 }
 
