@@ -62,8 +62,7 @@ namespace ZENVANIX.DataStorage_PCL
                     }
                     detail.SerialNumber = infoin.BenchSerialNumber;
 
-                    int num = _db.ExecuteScalar<int>("SELECT COUNT(*) FROM Measurement WHERE MeasurementType='Sample' AND ExperimentId=?", detail.ExperimentId.ToString());
-                    detail.MeasurementCount = num;
+                    detail.MeasurementCount = _db.ExecuteScalar<int>("SELECT COUNT(*) FROM Measurement WHERE MeasurementType='Sample' AND ExperimentId=?", detail.ExperimentId.ToString());
 
                     long firsttime = _db.ExecuteScalar<long>("SELECT MIN(DateTime) FROM Measurement WHERE MeasurementType='Sample' AND ExperimentId=?", detail.ExperimentId.ToString());
                     long lasttime = _db.ExecuteScalar<long>("SELECT MAX(DateTime) FROM Measurement WHERE MeasurementType='Sample' AND ExperimentId=?", detail.ExperimentId.ToString());
@@ -150,9 +149,7 @@ namespace ZENVANIX.DataStorage_PCL
             //split the group_concat string by |
             if (!string.IsNullOrEmpty(applicationstrings))
             {
-                List<string> splitstrings = new List<string>(applicationstrings.Split('|'));
-
-                foreach(string data in splitstrings)
+                foreach (string data in applicationstrings.Split('|'))
                 {
                     returninfo.Add(data);
                 }
@@ -182,9 +179,7 @@ namespace ZENVANIX.DataStorage_PCL
             if (!string.IsNullOrEmpty(applicationstrings))
             {
                 returninfo = new List<string>();
-                List<string> splitstrings = new List<string>(applicationstrings.Split('|'));
-
-                foreach (string data in splitstrings)
+                foreach (string data in applicationstrings.Split('|'))
                 {
                     //split by ^ for majortype and type
                     if (data.Contains("^"))
@@ -223,9 +218,7 @@ namespace ZENVANIX.DataStorage_PCL
             if (!string.IsNullOrEmpty(applicationstrings))
             {
                 returninfo = new List<string>();
-                List<string> splitstrings = new List<string>(applicationstrings.Split('|'));
-
-                foreach (string data in splitstrings)
+                foreach (string data in applicationstrings.Split('|'))
                 {
                     //split by ^ for majortype and type
                     if (data.Contains("^"))
@@ -272,9 +265,7 @@ namespace ZENVANIX.DataStorage_PCL
 
                     if (methoddata != null && methoddata.Any())
                     {
-                        GroupDataTableRow foreachrow = methoddata.First();
-
-                        detail.SerializedParametersInfo = foreachrow.BlobData;
+                        detail.SerializedParametersInfo = methoddata.First().BlobData;
                     }
 
                     returninfo.Add(detail);
@@ -310,9 +301,7 @@ namespace ZENVANIX.DataStorage_PCL
 
                     if (methoddata != null && methoddata.Any())
                     {
-                        GroupDataTableRow foreachrow = methoddata.First();
-
-                        detail.SerializedParametersInfo = foreachrow.BlobData;
+                        detail.SerializedParametersInfo = methoddata.First().BlobData;
                     }
 
                     returninfo.Add(detail);
@@ -346,8 +335,7 @@ namespace ZENVANIX.DataStorage_PCL
                     IEnumerable<GroupDataTableRow> methoddata = _db.Query<GroupDataTableRow>(sql, infoin.GroupDataId.ToString());
                     if (methoddata != null && methoddata.Any())
                     {
-                        GroupDataTableRow foreachrow = methoddata.First();
-                        detail.SerializedParametersInfo = foreachrow.BlobData;
+                        detail.SerializedParametersInfo = methoddata.First().BlobData;
                     }
 
                     returninfo.Add(detail);
@@ -388,8 +376,7 @@ namespace ZENVANIX.DataStorage_PCL
                         detail.ApplicationType = infoin.AppType;
                     }
 
-                    int num = _db.ExecuteScalar<int>("SELECT COUNT(*) FROM Measurement WHERE MeasurementType='Sample' AND ExperimentId=?", detail.ExperimentId.ToString());
-                    detail.MeasurementCount = num;
+                    detail.MeasurementCount = _db.ExecuteScalar<int>("SELECT COUNT(*) FROM Measurement WHERE MeasurementType='Sample' AND ExperimentId=?", detail.ExperimentId.ToString());
 
                     long firsttime = _db.ExecuteScalar<long>("SELECT MIN(DateTime) FROM Measurement WHERE MeasurementType='Sample' AND ExperimentId=?", detail.ExperimentId.ToString());
                     long lasttime = _db.ExecuteScalar<long>("SELECT MAX(DateTime) FROM Measurement WHERE MeasurementType='Sample' AND ExperimentId=?", detail.ExperimentId.ToString());
@@ -464,8 +451,7 @@ namespace ZENVANIX.DataStorage_PCL
                     //fix up any missing info
                     if (string.IsNullOrEmpty(detail.ExperimentName))
                     {
-                        string experimentname = infoin.AppTypeSearchable + "_" + new DateTime(infoin.DateTime).ToString("g");
-                        detail.ExperimentName = experimentname;
+                        detail.ExperimentName = infoin.AppTypeSearchable + "_" + new DateTime(infoin.DateTime).ToString("g");
                     }
                     if (string.IsNullOrEmpty(detail.SerialNumber))
                         detail.SerialNumber = "Unknown";
@@ -483,8 +469,7 @@ namespace ZENVANIX.DataStorage_PCL
                         detail.ApplicationType = infoin.AppType;
                     }
 
-                    int num = _db.ExecuteScalar<int>("SELECT COUNT(*) FROM Measurement WHERE MeasurementType='Sample' AND ExperimentId=?", detail.ExperimentId.ToString());
-                    detail.MeasurementCount = num;
+                    detail.MeasurementCount = _db.ExecuteScalar<int>("SELECT COUNT(*) FROM Measurement WHERE MeasurementType='Sample' AND ExperimentId=?", detail.ExperimentId.ToString());
 
                     long firsttime = _db.ExecuteScalar<long>("SELECT MIN(DateTime) FROM Measurement WHERE (MeasurementType='Sample' OR MeasurementType='Standard') AND ExperimentId=?", detail.ExperimentId.ToString());
                     long lasttime = _db.ExecuteScalar<long>("SELECT MAX(DateTime) FROM Measurement WHERE (MeasurementType='Sample' OR MeasurementType='Standard') AND ExperimentId=?", detail.ExperimentId.ToString());
