@@ -23,8 +23,7 @@ namespace Applied.DataStorage
 		{
 			if (script == null)
 				throw new ArgumentNullException(nameof(script));
-			var succeeded = ExecuteCommand(new NonQuerySql { Sql = script });
-			return succeeded;
+			return ExecuteCommand(new NonQuerySql { Sql = script });
 		}
 
 		/// <summary>
@@ -36,8 +35,7 @@ namespace Applied.DataStorage
 		{
 			if (dbCommand == null)
 				throw new ArgumentNullException(nameof(dbCommand));
-			var succeeded = dbCommand.TryExecute(Db);
-			return succeeded;
+			return dbCommand.TryExecute(Db);
 		}
 		public void Initialize(ISQLitePlatform platformin, string dbPathin, IBlobSerializer serializerin)
 		{
