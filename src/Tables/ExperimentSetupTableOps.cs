@@ -35,11 +35,9 @@ namespace ZENVANIX.DataStorage_PCL
         {
             if (_db == null) return null;
 
-            TableQuery<ExperimentSetupTableRow> q = null;
             lock (_db)
             {
-                q = _db.Table<ExperimentSetupTableRow>().Select(f => f);
-                return q.ToList();
+                return _db.Table<ExperimentSetupTableRow>().Select(f => f).ToList();
             }
         }
 
@@ -100,11 +98,9 @@ namespace ZENVANIX.DataStorage_PCL
         public List<ExperimentSetupTableRow> Read(int limitin)
         {
             if (_db == null) return null;
-            TableQuery<ExperimentSetupTableRow> q = null;
             lock (_db)
             {
-                q = _db.Table<ExperimentSetupTableRow>().Select(f => f).Take(limitin);
-                return q.ToList();
+                return _db.Table<ExperimentSetupTableRow>().Select(f => f).Take(limitin).ToList();
             }
         }
 
@@ -128,10 +124,9 @@ namespace ZENVANIX.DataStorage_PCL
             if (expin == null) throw new ArgumentNullException("expin");
             if (_db == null) return null;
 
-            TableQuery<ExperimentSetupTableRow> q = null;
             lock (_db)
             {
-                q = _db.Table<ExperimentSetupTableRow>().Where(expin);
+                TableQuery<ExperimentSetupTableRow> q = _db.Table<ExperimentSetupTableRow>().Where(expin);
                 return q == null ? null : q.ToList();
             }
         }

@@ -38,11 +38,9 @@ namespace ZENVANIX.DataStorage_PCL
         {
             if (_db == null) return null;
 
-            TableQuery<GroupDataTableRow> q = null;
             lock (_db)
             {
-                q = _db.Table<GroupDataTableRow>().Select(f => f);
-                return q.ToList();
+                return _db.Table<GroupDataTableRow>().Select(f => f).ToList();
             }
         }
 
@@ -95,11 +93,9 @@ namespace ZENVANIX.DataStorage_PCL
         public List<GroupDataTableRow> Read(int limitin)
         {
             if (_db == null) return null;
-            TableQuery<GroupDataTableRow> q = null;
             lock (_db)
             {
-                q = _db.Table<GroupDataTableRow>().Select(f => f).Take(limitin);
-                return q.ToList();
+                return _db.Table<GroupDataTableRow>().Select(f => f).Take(limitin).ToList();
             }
         }
 
@@ -123,10 +119,9 @@ namespace ZENVANIX.DataStorage_PCL
             if (expin == null) throw new ArgumentNullException("expin");
             if (_db == null) return null;
 
-            TableQuery<GroupDataTableRow> q = null;
             lock (_db)
             {
-                q = _db.Table<GroupDataTableRow>().Where(expin);
+                TableQuery<GroupDataTableRow> q = _db.Table<GroupDataTableRow>().Where(expin);
                 return q == null ? null : q.ToList();
             }
         }

@@ -40,11 +40,9 @@ namespace ZENVANIX.DataStorage_PCL
             if (_db == null)
                 return null;
 
-            TableQuery<GroupsTableRow> table = null;
             lock (_db)
             {
-                table = _db.Table<GroupsTableRow>().Select(f => f);
-                return table.ToList();
+                return _db.Table<GroupsTableRow>().Select(f => f).ToList();
             }
         }
 
@@ -99,11 +97,9 @@ namespace ZENVANIX.DataStorage_PCL
             if (_db == null)
                 return null;
 
-            TableQuery<GroupsTableRow> table = null;
             lock (_db)
             {
-                table = _db.Table<GroupsTableRow>().Select(f => f).Take(limitin);
-                return table.ToList();
+                return _db.Table<GroupsTableRow>().Select(f => f).Take(limitin).ToList();
             }
         }
 
@@ -129,10 +125,9 @@ namespace ZENVANIX.DataStorage_PCL
             if (_db == null)
                 return null;
 
-            TableQuery<GroupsTableRow> table = null;
             lock (_db)
             {
-                table = _db.Table<GroupsTableRow>().Where(expin);
+                TableQuery<GroupsTableRow> table = _db.Table<GroupsTableRow>().Where(expin);
                 return ((table != null) ? table.ToList() : null);
             }
         }

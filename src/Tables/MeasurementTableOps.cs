@@ -33,14 +33,12 @@ namespace ZENVANIX.DataStorage_PCL
 
         public List<MeasurementTableRow> Read()
         {
-            TableQuery<MeasurementTableRow> table = null;
             if (_db == null)
                 return null;
 
             lock (_db)
             {
-                table = _db.Table<MeasurementTableRow>().OrderByDescending(f => f.DateTime);
-                return table.ToList();
+                return _db.Table<MeasurementTableRow>().OrderByDescending(f => f.DateTime).ToList();
             }
         }
 
@@ -95,11 +93,9 @@ namespace ZENVANIX.DataStorage_PCL
             if (_db == null)
                 return null;
 
-            TableQuery<MeasurementTableRow> table = null;
             lock (_db)
             {
-                table = _db.Table<MeasurementTableRow>().OrderByDescending(f => f.DateTime).Take(limitin);
-                return table.ToList();
+                return _db.Table<MeasurementTableRow>().OrderByDescending(f => f.DateTime).Take(limitin).ToList();
             }
         }
 
@@ -125,9 +121,8 @@ namespace ZENVANIX.DataStorage_PCL
             if (_db == null)
                 return null;
 
-            TableQuery<MeasurementTableRow> table = null;
             lock (_db) {
-                table = _db.Table<MeasurementTableRow>().Where(expin);
+                TableQuery<MeasurementTableRow> table = _db.Table<MeasurementTableRow>().Where(expin);
                 return (table != null) ? table.ToList() : null;
             }
         }

@@ -40,11 +40,9 @@ namespace ZENVANIX.DataStorage_PCL
         {
             if (_db == null) return null;
 
-            TableQuery<VersionTable> query = null;
             lock (_db)
             {
-                query = _db.Table<VersionTable>().Select(f => f);
-                return query.ToList();
+                return _db.Table<VersionTable>().Select(f => f).ToList();
             }
         }
 
@@ -108,11 +106,9 @@ namespace ZENVANIX.DataStorage_PCL
         {
             if (_db == null) return null;
 
-            TableQuery<VersionTable> query = null;
             lock (_db)
             {
-                query = _db.Table<VersionTable>().Select(f => f).Take(limitin);
-                return query.ToList();
+                return _db.Table<VersionTable>().Select(f => f).Take(limitin).ToList();
             }
         }
 
@@ -127,10 +123,9 @@ namespace ZENVANIX.DataStorage_PCL
                 throw new ArgumentNullException(nameof(expin));
             if (_db == null) return null;
 
-            TableQuery<VersionTable> table = null;
             lock (_db)
             {
-                table = _db.Table<VersionTable>().Where(expin);
+                TableQuery<VersionTable> table = _db.Table<VersionTable>().Where(expin);
                 return table != null?table.ToList():null;
             }
         }
