@@ -38,8 +38,7 @@ namespace Applied.DataStorage
 			{
 				if (string.IsNullOrWhiteSpace(cmd) || cmd.TrimStart().StartsWith("--"))
 					continue;
-				var run = db.CreateCommand(cmd);
-				run.ExecuteNonQuery();
+				db.CreateCommand(cmd).ExecuteNonQuery();
 			}
 			db.Commit();
 		}
